@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using TMPro;
-using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
@@ -49,26 +47,16 @@ public class RuleTests : PluginTest
     [Fact]
     public void SizingKeepsNamedGroupedAndAbsolutelyLaidOutTextsAndScalesAutoSizeLimits()
     {
-        Plugin = Game.LoadPlugin();
-        var texts = new Dictionary<string, TMP_Text>();
-        SceneManager.LoadScene("Hud", () =>
-        {
-            Transform canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
-            string[] contents = { "Health=100", "Group=A", "Absolute=<size=30>B", "Relative=<size=50%>C", "Auto=D", "Overflow=WWWW WWWW WWWW WWWW WWWW WWWW" };
-            for (int i = 0; i < contents.Length; i++)
-            {
-                string[] pair = contents[i].Split('=', 2);
-                texts[pair[0]] = Game.AddText<TextMeshProUGUI>(pair[0], pair[1], canvas, 160f * i);
-            }
-            texts["Child"] = Game.AddText<TextMeshProUGUI>("Child", "a", texts["Group"].transform, 0f);
-            texts["Auto"].enableAutoSizing = true;
-        });
+        List<TMP_Text> texts = Start(new[] { "Health=100", "Group=A", "Absolute=<size=30>B", "Relative=<size=50%>C", "Auto=D",
+            "Overflow=WWWW WWWW WWWW WWWW WWWW WWWW", "Hidden=" });
+        TMP_Text child = Game.AddText<TextMeshProUGUI>("Child", "a", texts[1].transform, 0f);
+        texts[4].enableAutoSizing = true;
         Set("Advanced/Keep Size Objects=Health", "Font Settings/Font Size=1.5");
-        foreach (string name in new[] { "Health", "Group", "Child", "Absolute" })
-            Assert.Equal(24f, texts[name].fontSize);
-        Assert.Equal(36f, texts["Relative"].fontSize);
-        Assert.Equal((27f, 108f), (texts["Auto"].fontSizeMin, texts["Auto"].fontSizeMax));
-        Assert.InRange(texts["Overflow"].fontSize, 24f, 36f);
+        foreach (TMP_Text text in new[] { texts[0], texts[1], child, texts[2] })
+            Assert.Equal(24f, text.fontSize);
+        Assert.Equal(36f, texts[3].fontSize);
+        Assert.Equal((27f, 108f), (texts[4].fontSizeMin, texts[4].fontSizeMax));
+        Assert.InRange(texts[5].fontSize, 24f, 36f);
     }
 
     [Fact]
