@@ -99,7 +99,6 @@ namespace TMPro
 
     public class TMP_TextInfo
     {
-        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
     }
 
@@ -133,7 +132,6 @@ namespace TMPro
             for (int i = 0; i < plain.Length; i += char.IsSurrogatePair(plain, i) ? 2 : 1)
                 characters.Add(new TMP_CharacterInfo { character = plain[i], fontAsset = FontOf((uint)char.ConvertToUtf32(plain, i)) });
             textInfo.characterInfo = characters.ToArray();
-            textInfo.characterCount = characters.Count;
         }
 
         public override void SetAllDirty() => ForceMeshUpdate();

@@ -429,10 +429,10 @@ namespace UnityEngine.UI
         {
             get
             {
-                for (Transform t = transform; t != null; t = t.parent)
-                    if (t.GetComponent<Canvas>() != null)
-                        return t.GetComponent<Canvas>();
-                return null;
+                Canvas found = null;
+                for (Transform t = transform; t != null && found == null; t = t.parent)
+                    found = t.GetComponent<Canvas>();
+                return found;
             }
         }
 
