@@ -450,9 +450,23 @@ namespace REPO_FontChanger
                 // would otherwise record our own variant as the original.
                 if (!originalFonts.ContainsKey(id))
                 {
-                    originalFonts[id] = text.font;
-                    originalMaterials[id] = text.fontSharedMaterial;
-                    originalFontSizes[id] = text.fontSize;
+                    // A copy the game makes of a text already in our variant arrives carrying what
+                    // we set on it. It takes the originals of the text it was copied from, the one
+                    // showing the same font, material, size, size limit and wrapping.
+                    int source = IsOurFont(text.font) ? cachedTexts.FirstOrDefault(p => p.Value != null && p.Value.font == text.font
+                        && p.Value.fontSharedMaterial == text.fontSharedMaterial && p.Value.fontSize == text.fontSize
+                        && p.Value.fontSizeMax == text.fontSizeMax && p.Value.enableWordWrapping == text.enableWordWrapping).Key : 0;
+                    bool copy = originalFonts.ContainsKey(source);
+                    originalFonts[id] = copy ? originalFonts[source] : text.font;
+                    originalMaterials[id] = copy ? originalMaterials[source] : text.fontSharedMaterial;
+                    originalFontSizes[id] = copy ? originalFontSizes[source] : text.fontSize;
+                    if (copy && originalWrap.ContainsKey(source))
+                        originalWrap[id] = originalWrap[source];
+                    if (copy && originalSizeMax.ContainsKey(source))
+                    {
+                        originalSizeMax[id] = originalSizeMax[source];
+                        originalSizeMin[id] = originalSizeMin[source];
+                    }
                 }
 
                 cachedTexts[id] = text;
@@ -667,10 +681,10 @@ namespace REPO_FontChanger
                     originalSizeMax[id] = text.fontSizeMax;
                     originalSizeMin[id] = text.fontSizeMin;
                 }
-                // When enlarging with fitting on, grouped auto-sized texts keep their original
-                // limits. Otherwise both limits scale, e.g. max 36 at ×1.2 → 43.2.
+                // Keep Size Objects, and grouped auto-sized texts when enlarging with fitting on,
+                // keep their original limits. Otherwise both limits scale, e.g. max 36 at ×1.2 → 43.2.
                 float autoSk = (fontSizeScale.Value > 1.0f && fitToBox.Value && IsCompositeText(text, id))
-                    ? 1.0f : fontSizeScale.Value;
+                    || IsKeepSizeObject(text.transform) ? 1.0f : fontSizeScale.Value;
                 float autoMax = originalSizeMax[id] * autoSk;
                 float autoMin = originalSizeMin[id] * autoSk;
                 if (!Mathf.Approximately(text.fontSizeMax, autoMax))
@@ -849,6 +863,10 @@ namespace REPO_FontChanger
         {
             float scaled = originalSize * fontSizeScale.Value;
 
+            // 除外対象の文字はサイズを変えない
+            if (IsKeepSizeObject(text.transform))
+                return originalSize;
+
             // 枠内に収める機能を使わない場合は、指定倍率をそのまま使う
             if (!fitToBox.Value || scaled <= originalSize || text.enableAutoSizing)
                 return scaled;
@@ -857,10 +875,6 @@ namespace REPO_FontChanger
             string s = text.text;
             if (string.IsNullOrEmpty(s))
                 return scaled;
-
-            // 除外対象の文字はサイズを変えない
-            if (IsKeepSizeObject(text.transform))
-                return originalSize;
 
             // 複数文字のグループの一部は大きくしない（並び位置を守る）
             if (IsCompositeText(text, text.GetInstanceID()))

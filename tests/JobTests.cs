@@ -25,7 +25,13 @@ public class JobTests : PluginTest
         WriteFile("broken.ttf", "not a font");
         List<TMP_Text> texts = Start(new[] { "Shown=Hello", "Hidden=World" });
         texts.Add(Game.AddText<TextMeshPro>("Later", "Hi", null, 0f));
-        Set("Font Settings/Font=Test Sans");
+        texts[2].enableAutoSizing = true;
+        Set("Font Settings/Font=Test Sans", "Font Settings/Font Size=1.5");
+        // Copies the game makes of texts already changed keep the originals: size and auto-size limits grow once.
+        List<TMP_Text> clones = new[] { texts[0], texts[2] }.Select(Clone).ToList();
+        Game.Frames(Plugin);
+        Assert.Equal((texts[0].fontSize, texts[2].fontSizeMax), (clones[0].fontSize, clones[1].fontSizeMax));
+        texts.AddRange(clones);
         foreach (TMP_Text text in texts)
         {
             Assert.StartsWith("REPOFontChanger_Test Sans_", text.font.name);
@@ -77,9 +83,12 @@ public class JobTests : PluginTest
         WriteFont("test.ttf", "Test Sans");
         List<TMP_Text> texts = Start(new[] { "Price=$120", "Hidden=" }, "Font Settings/Font=Test Sans");
         Assert.False(texts[0].enableWordWrapping);
+        TMP_Text clone = Clone(texts[0]);
         texts[0].text = "$120 each";
         Game.Frames(Plugin);
         Assert.True(texts[0].enableWordWrapping);
+        Set("Font Settings/Font=None");
+        Assert.True(clone.enableWordWrapping);
     }
 
     [Fact]

@@ -113,6 +113,21 @@ public abstract class PluginTest : IDisposable
     private static byte[] U16(int v) => new[] { (byte)(v >> 8), (byte)v };
     private static byte[] U32(long v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
+    /// <summary>As the game's Instantiate: a copy beside the text, enabled carrying what the text shows now.</summary>
+    protected static TMP_Text Clone(TMP_Text text)
+    {
+        var gameObject = new GameObject(text.name + "(Clone)", typeof(RectTransform));
+        gameObject.SetActive(false);
+        gameObject.transform.SetParent(text.transform.parent);
+        gameObject.transform.localPosition = text.transform.localPosition;
+        ((RectTransform)gameObject.transform).sizeDelta = ((RectTransform)text.transform).sizeDelta;
+        var clone = (TMP_Text)gameObject.AddComponent(text.GetType());
+        (clone.font, clone.fontSharedMaterial, clone.fontSize, clone.text) = (text.font, text.fontSharedMaterial, text.fontSize, text.text);
+        (clone.enableWordWrapping, clone.enableAutoSizing, clone.fontSizeMin, clone.fontSizeMax) = (text.enableWordWrapping, text.enableAutoSizing, text.fontSizeMin, text.fontSizeMax);
+        gameObject.SetActive(true);
+        return clone;
+    }
+
     /// <summary>Which font drew each character of the text, as its mesh has it.</summary>
     protected static TMP_FontAsset[] FontsOf(TMP_Text text)
     {
