@@ -14,9 +14,9 @@ namespace REPO_FontChanger
     internal static class FontNameReader
     {
         /// <returns>list of (family, subfamily) — one per face in the file.</returns>
-        public static List<System.Collections.Generic.KeyValuePair<string, string>> Read(string path)
+        public static List<KeyValuePair<string, string>> Read(string path)
         {
-            var result = new List<System.Collections.Generic.KeyValuePair<string, string>>();
+            var result = new List<KeyValuePair<string, string>>();
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var br = new BinaryReader(fs))
             {
@@ -47,7 +47,7 @@ namespace REPO_FontChanger
             return result;
         }
 
-        private static System.Collections.Generic.KeyValuePair<string, string> ReadFace(BinaryReader br, long faceOffset)
+        private static KeyValuePair<string, string> ReadFace(BinaryReader br, long faceOffset)
         {
             // numTables follows the 4-byte sfnt version, and the table records begin at byte 12,
             // after the three search fields.
@@ -71,7 +71,7 @@ namespace REPO_FontChanger
             }
             // A face without a name table still yields one entry, with null names, so each face
             // keeps its place in the list.
-            if (nameOffset < 0) return new System.Collections.Generic.KeyValuePair<string,string>(null, null);
+            if (nameOffset < 0) return new KeyValuePair<string,string>(null, null);
 
             br.BaseStream.Position = nameOffset;
             // Skips the name table format field.
@@ -95,7 +95,7 @@ namespace REPO_FontChanger
             // nameId  1 = family            , 2 = subfamily.
             string family = Pick(br, strBase, records, 16) ?? Pick(br, strBase, records, 1);
             string sub    = Pick(br, strBase, records, 17) ?? Pick(br, strBase, records, 2);
-            return new System.Collections.Generic.KeyValuePair<string,string>(family, sub);
+            return new KeyValuePair<string,string>(family, sub);
         }
 
         private static string Pick(BinaryReader br, long strBase, List<int[]> records, int nameId)

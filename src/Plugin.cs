@@ -35,8 +35,8 @@ namespace REPO_FontChanger
         private ConfigEntry<bool> useForSymbols;
 
         private const string NoneFontName = "None"; private string customFontDir;
-        private readonly System.Collections.Generic.Dictionary<int, string> lastLayoutText = new System.Collections.Generic.Dictionary<int, string>();
-        private readonly System.Collections.Generic.Dictionary<int, bool> originalWrap = new System.Collections.Generic.Dictionary<int, bool>();
+        private readonly Dictionary<int, string> lastLayoutText = new Dictionary<int, string>();
+        private readonly Dictionary<int, bool> originalWrap = new Dictionary<int, bool>();
         private float nextWrapCheckTime = 0f;
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace REPO_FontChanger
         /// Instance IDs of the variants this plugin created, so IsOurFont can tell them apart from
         /// the game's fonts.
         /// </summary>
-        private readonly System.Collections.Generic.HashSet<int> ourFontIds = new System.Collections.Generic.HashSet<int>();
+        private readonly HashSet<int> ourFontIds = new HashSet<int>();
         private string lastCharFilterKey = "";
         private FontFileEntry selectedEntry;
 
@@ -87,21 +87,21 @@ namespace REPO_FontChanger
         /// Each text's box at its original size, in its group's coordinates, along with the group's
         /// instance ID.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<int, ReservedRect> originalRects = new System.Collections.Generic.Dictionary<int, ReservedRect>();
+        private readonly Dictionary<int, ReservedRect> originalRects = new Dictionary<int, ReservedRect>();
 
         // 動き回るサイズだとレイアウト組み直しで文字がチラつくので、
         // 短時間に適用する回数に上限を設けて打ち止めにする
         private const int MaxFitsPerPass = 40;
 
-        private readonly System.Collections.Generic.HashSet<int> loggedFixedLayout = new System.Collections.Generic.HashSet<int>();
-        private readonly System.Collections.Generic.HashSet<int> loggedDebug = new System.Collections.Generic.HashSet<int>();
+        private readonly HashSet<int> loggedFixedLayout = new HashSet<int>();
+        private readonly HashSet<int> loggedDebug = new HashSet<int>();
 
         private string keepSizeSource = null;
         private string[] keepSizeNames = new string[0];
 
-        private readonly System.Collections.Generic.Dictionary<int, float> originalSizeMax = new System.Collections.Generic.Dictionary<int, float>();
-        private readonly System.Collections.Generic.Dictionary<int, float> originalSizeMin = new System.Collections.Generic.Dictionary<int, float>();
-        private readonly System.Collections.Generic.Dictionary<int, bool> compositeCache = new System.Collections.Generic.Dictionary<int, bool>();
+        private readonly Dictionary<int, float> originalSizeMax = new Dictionary<int, float>();
+        private readonly Dictionary<int, float> originalSizeMin = new Dictionary<int, float>();
+        private readonly Dictionary<int, bool> compositeCache = new Dictionary<int, bool>();
 
         private void Awake()
         {
@@ -152,7 +152,7 @@ namespace REPO_FontChanger
                 "オンにすると、文字のオブジェクト名と中身をログ（LogOutput.log）に出します。Keep Size Objectsに書く名前を調べる用です。"
             );
             ScanFonts(includeSystemFonts.Value);
-            var values = new System.Collections.Generic.List<string> { NoneFontName };
+            var values = new List<string> { NoneFontName };
             // "None" comes first and the rest are sorted case-insensitively. The list is fixed at
             // startup, so fonts added later appear only after a restart.
             values.AddRange(fontEntries.Keys.OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
@@ -520,7 +520,7 @@ namespace REPO_FontChanger
 
         private void ApplyFontToCachedTexts()
         {
-            var missing = new System.Collections.Generic.List<int>();
+            var missing = new List<int>();
 
             foreach (var pair in cachedTexts)
             {
@@ -763,7 +763,7 @@ namespace REPO_FontChanger
             return true;
         }
 
-        private static bool OverlapsAny(Rect r, System.Collections.Generic.List<Rect> others)
+        private static bool OverlapsAny(Rect r, List<Rect> others)
         {
             foreach (Rect o in others)
                 if (r.Overlaps(o)) return true;
@@ -797,7 +797,7 @@ namespace REPO_FontChanger
                     return size;
 
                 // 他の文字は、その初期配置（同じ配下にある文字だけ）
-                var others = new System.Collections.Generic.List<Rect>();
+                var others = new List<Rect>();
                 foreach (var pair in cachedTexts)
                 {
                     if (pair.Key == id) continue;
@@ -1076,7 +1076,7 @@ namespace REPO_FontChanger
 
         private void ScanFonts(bool includeSystem)
         {
-            var dirs = new System.Collections.Generic.List<string>();
+            var dirs = new List<string>();
 
             // プラグインと同じ場所の Fonts フォルダ
             try
@@ -1152,7 +1152,7 @@ namespace REPO_FontChanger
         // ファイル1つを一覧に登録する（TTCは中に入っているフォントの数だけ）
         private void AddFontFile(string file)
         {
-            System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> names;
+            List<KeyValuePair<string, string>> names;
             try
             {
                 names = FontNameReader.Read(file);
@@ -1161,8 +1161,8 @@ namespace REPO_FontChanger
             {
                 Logger.LogWarning("Could not read font name: " + file + " (" + e.Message + ")");
                 // If names can't be read, one face (index 0) is registered under the file name.
-                names = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>
-                    { new System.Collections.Generic.KeyValuePair<string, string>(null, null) };
+                names = new List<KeyValuePair<string, string>>
+                    { new KeyValuePair<string, string>(null, null) };
             }
 
             for (int face = 0; face < names.Count; face++)
