@@ -683,10 +683,10 @@ namespace REPO_FontChanger
                 }
                 // Keep Size Objects, and grouped auto-sized texts when enlarging with fitting on,
                 // keep their original limits. Otherwise both limits scale, e.g. max 36 at ×1.2 → 43.2.
-                float autoSk = (fontSizeScale.Value > 1.0f && fitToBox.Value && IsCompositeText(text, id))
+                float autoScale = (fontSizeScale.Value > 1.0f && fitToBox.Value && IsCompositeText(text, id))
                     || IsKeepSizeObject(text.transform) ? 1.0f : fontSizeScale.Value;
-                float autoMax = originalSizeMax[id] * autoSk;
-                float autoMin = originalSizeMin[id] * autoSk;
+                float autoMax = originalSizeMax[id] * autoScale;
+                float autoMin = originalSizeMin[id] * autoScale;
                 if (!Mathf.Approximately(text.fontSizeMax, autoMax))
                     text.fontSizeMax = autoMax;
                 if (!Mathf.Approximately(text.fontSizeMin, autoMin))
@@ -1212,7 +1212,7 @@ namespace REPO_FontChanger
             // 名前で全部探してひっかける
             try
             {
-                var posfix = new HarmonyMethod(typeof(TMPTextHarmonyPatch), nameof(TMPTextHarmonyPatch.TryAddCharacterPrefix));
+                var tryAddCharacterPrefix = new HarmonyMethod(typeof(TMPTextHarmonyPatch), nameof(TMPTextHarmonyPatch.TryAddCharacterPrefix));
                 int count = 0;
                 foreach (MethodInfo m in AccessTools.GetDeclaredMethods(typeof(TMP_FontAsset)))
                 {
@@ -1225,7 +1225,7 @@ namespace REPO_FontChanger
                     if (m.ReturnType != typeof(bool)) continue;
                     // This runs as a prefix, before the original method, on every overload that
                     // matches.
-                    harmony.Patch(m, prefix: posfix);
+                    harmony.Patch(m, prefix: tryAddCharacterPrefix);
                     count++;
                 }
                 if (count > 0)
