@@ -34,7 +34,8 @@ namespace REPO_FontChanger
         private ConfigEntry<bool> useForNumbers;
         private ConfigEntry<bool> useForSymbols;
 
-        private const string NoneFontName = "None"; private string customFontDir;
+        private const string NoneFontName = "None";
+        private string customFontDir;
         private readonly Dictionary<int, string> lastLayoutText = new Dictionary<int, string>();
         private readonly Dictionary<int, bool> originalWrap = new Dictionary<int, bool>();
         private float nextWrapCheckTime = 0f;
